@@ -43,8 +43,9 @@ namespace SSASConnector
             initTime = DateTime.Now.ToLongTimeString();
             QvxLog.SetLogLevels(true, true);
             QlikHelper.QlikLog($"Init(): {initTime} created: {createTime}");
-            // Clearing the tables here means they are filled again by FillMTables after each Init.
+            // The tables are cleared and filled again by FillMTables after each Init.
             MTables = null;
+            FillMTables();
         }
 
         /// <summary>

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using QlikView.Qvx.QvxLibrary;
 using System.Runtime.Serialization;
-using Cube;
+using static SSASConnector.Cube;
 using SSASConnector.Helpers;
 
 namespace SSASConnector
