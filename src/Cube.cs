@@ -8,9 +8,9 @@ using System.Runtime.Serialization.Json;
 
 namespace SSASConnector {
     /// <summary>
-    /// Reads cube metadata through schema rowset queries and caches each result the first time it
-    /// is asked for. The caches never hold a cube key, so dimensions, measures, KPIs and measure
-    /// groups fetched for one cube are returned again for any other cube or filter later passed in.
+    /// Reads cube metadata through schema rowset queries and caches each result with the where
+    /// clause it was read with, so dimensions, measures, KPIs and measure groups are reused only for
+    /// that same cube and filter, and read again for any other.
     /// </summary>
     class Cube {
 
@@ -24,6 +24,7 @@ namespace SSASConnector {
         private List<Measure> measures;
         private List<KPI> KPIs;
         private List<MeasureGroup> measureGroups;
+        private String dimensionsWhere, measuresWhere, KPIsWhere, measureGroupsWhere;
 
         //Current stuff
         private CubeInfomation currentCubeInformation;
@@ -132,8 +133,7 @@ namespace SSASConnector {
         //Get measure fields
         public List<Measure> GetMeasureFields(CubeInfomation cubeInfomation, MeasureGroup measureGroup) {
 
-            // Filters measures to one group. Because GetMeasures returns its cache when it is
-            // already filled, this filter takes effect only if no measures were fetched before.
+            // Filters measures to one group; GetMeasures reuses its cache only for this same filter.
             var where = " where " + CatalogCubeWhere(cubeInfomation) + " AND [" + MeasureGroupColumnName + "]" + "='" + EscapeLiteral(measureGroup.measureGroupName) + "'";
 
             return GetMeasures(cubeInfomation, where);
@@ -144,8 +144,7 @@ namespace SSASConnector {
             var where = " where " + CatalogCubeWhere(cubeInfomation) + " AND [" + DimensionColumnName + "]" + "='" + EscapeLiteral(dimension.id) + "'";
 
             // Returns the children of the first top-level dimension in the filtered result; First
-            // throws when the result is empty. The cache rule in GetDimensions applies here as
-            // well, so an earlier call decides the result.
+            // throws when the result is empty.
             return GetDimensions(cubeInfomation, where).First().childDimensions;
         }
 
@@ -181,15 +180,15 @@ namespace SSASConnector {
 
         private List<MeasureGroup> GetMeasureGroups(CubeInfomation cubeInfomation, String where) {
 
-            // The first where clause wins; later calls with other cubes or groups get this same
-            // cached list.
-            if (measureGroups == null) {
+            // The cached list is reused only for the where clause it was read with.
+            if (measureGroups == null || !where.Equals(measureGroupsWhere)) {
                 var measureGroupTable = ExecuteQuery(connection,
                     "SELECT distinct [" +
                         CatalogColumnName + "],[" +
                         CubeColumnName + "],[" +
                         MeasureGroupColumnName + "] FROM  " + MeasureTableName + where, 1000);
                 measureGroups = CreateMeasureGroupList(measureGroupTable);
+                measureGroupsWhere = where;
             }
 
             return measureGroups;
@@ -199,13 +198,14 @@ namespace SSASConnector {
 
             // Every level row of the cube is read, and BuildDimensionTree turns the dotted level
             // names into a tree.
-            if (dimensions == null) {
+            if (dimensions == null || !where.Equals(dimensionsWhere)) {
 
                 //Get all levels from cube
                 var dimensionTable = ExecuteQuery(connection, "SELECT * FROM " + LevelTableName + where, 1000);
 
                 //Build dimension tree
                 dimensions = BuildDimensionTree(dimensionTable);
+                dimensionsWhere = where;
             }
 
             return dimensions;
@@ -213,9 +213,10 @@ namespace SSASConnector {
 
         private List<Measure> GetMeasures(CubeInfomation cubeInfomation, String where) {
 
-            if (measures == null) {
+            if (measures == null || !where.Equals(measuresWhere)) {
                 var measureTable = ExecuteQuery(connection, "SELECT * FROM " + MeasureTableName + where, 1000);
                 measures = CreateMeasureList(measureTable);
+                measuresWhere = where;
             }
 
             return measures;
@@ -223,10 +224,11 @@ namespace SSASConnector {
 
         private List<KPI> GetKPIs(CubeInfomation cubeInfomation, String where) {
 
-            if (KPIs == null) {
+            if (KPIs == null || !where.Equals(KPIsWhere)) {
                 var kpiTable = ExecuteQuery(connection, "SELECT * FROM " + KpiTableName + where, 1000);
 
                 KPIs = CreateKpiList(kpiTable);
+                KPIsWhere = where;
             }
 
             return KPIs;
@@ -499,8 +501,8 @@ namespace SSASConnector {
                     GetColumnValue(kpiRow, KPIColumnName),
                     GetColumnValue(kpiRow, KPIColumnCaptionName),
                     GetColumnValue(kpiRow, KPIColumnValueName),
-                    GetColumnValue(kpiRow, KPIColumnStatusName),
                     GetColumnValue(kpiRow, KPIColumnGoalName),
+                    GetColumnValue(kpiRow, KPIColumnStatusName),
                     FindMeasureGroup(GetColumnValue(kpiRow, MeasureGroupColumnName))
                  ));
             }
