@@ -88,6 +88,7 @@ namespace System.Data.OleDb
             }
             DataRow[] levels = Load("MDSCHEMA_LEVELS").Select().Where(r => cube.Equals(r["CUBE_NAME"])).ToArray();
             DataRow[] members = Load("MDSCHEMA_MEMBERS").Select();
+            DataRow[] measures = Load("MDSCHEMA_MEASURES").Select().Where(r => cube.Equals(r["CUBE_NAME"])).ToArray();
             DataRow[] facts = Load("FACTS").Select().Where(r => cube.Equals(r["CUBE_NAME"])).ToArray();
             Dictionary<string, string> parents = members.ToDictionary(m => (string)m["MEMBER_UNIQUE_NAME"], m => (string)m["PARENT_UNIQUE_NAME"]);
             Dictionary<string, Match> calculated = CalculatedMember.Matches(mdx.Groups["with"].Value).ToDictionary(c => c.Groups["name"].Value, StringComparer.OrdinalIgnoreCase);
@@ -108,7 +109,7 @@ namespace System.Data.OleDb
             string[] items = mdx.Groups["columns"].Value.Split(',').Select(i => i.Trim()).Where(i => i.Length > 0).ToArray();
             foreach (string item in items)
             {
-                if (!calculated.ContainsKey(item) && !Load("MDSCHEMA_MEASURES").Rows.Cast<DataRow>().Any(r => cube.Equals(r["CUBE_NAME"]) && item.Equals((string)r["MEASURE_UNIQUE_NAME"], StringComparison.OrdinalIgnoreCase)))
+                if (!calculated.ContainsKey(item) && !measures.Any(r => item.Equals((string)r["MEASURE_UNIQUE_NAME"], StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new InvalidOperationException("The member '" + item + "' does not exist in the cube '" + cube + "'.");
                 }
