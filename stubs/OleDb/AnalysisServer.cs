@@ -141,9 +141,8 @@ namespace System.Data.OleDb
         /// <summary>The measure summed over the fact rows that lie under every member of the tuple.</summary>
         private static object Sum(DataRow[] facts, string measure, DataRow[] tuple, Dictionary<string, string> parents)
         {
-            string column = facts.Length == 0 ? null : facts[0].Table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).FirstOrDefault(c => c.Equals(measure, StringComparison.OrdinalIgnoreCase));
-            double[] values = facts.Where(f => column != null && ((string)f[column]).Length > 0 && tuple.All(m => Under(f, m, parents)))
-                .Select(f => double.Parse((string)f[column], CultureInfo.InvariantCulture)).ToArray();
+            double[] values = facts.Where(f => f.Table.Columns.Contains(measure) && ((string)f[measure]).Length > 0 && tuple.All(m => Under(f, m, parents)))
+                .Select(f => double.Parse((string)f[measure], CultureInfo.InvariantCulture)).ToArray();
             return values.Length == 0 ? DBNull.Value : values.Sum();
         }
 
