@@ -21,6 +21,7 @@ namespace SSASConnector
         public string connectionString = string.Empty;
         public string catalogName = string.Empty;
         private Cube cube;
+        private string cubeConnectionString;
 
         /// <summary>
         /// This pairs the output field with the column unique name used to read each row. aliasName
@@ -432,27 +433,30 @@ namespace SSASConnector
         }
 
         /// <summary>
-        /// The cube is created once and cached. While the connection string is empty it stays null,
-        /// so callers must handle a null result.
+        /// The cube is cached and reused while the connection string it was built from is unchanged,
+        /// and built again for another one. While the connection string is empty it stays null, so
+        /// callers must handle a null result.
         /// </summary>
         private Cube GetCube() {
-            if (cube == null && !GetConnectionString().Equals(string.Empty)) {
+            if ((cube == null || !GetConnectionString().Equals(cubeConnectionString)) && !GetConnectionString().Equals(string.Empty)) {
                 cube = new Cube(new OleDbConnection(GetConnectionString()), string.Empty);
+                cubeConnectionString = GetConnectionString();
             }
             return cube;
         }
 
         /// <summary>
-        /// The cached cube is replaced only when the catalog differs from the cached one's. If the
-        /// connection string is empty, the previous cube, possibly null or for another catalog, is
+        /// The cached cube is replaced only when the catalog or the base connection string differs
+        /// from the cached one's. If the connection string is empty, the previous cube, possibly null or for another catalog, is
         /// returned unchanged.
         /// </summary>
         private Cube GetCube(string catalogName) {
             QlikHelper.QlikLog("Get cube with connection string: " + CubeHelper.HidePasswordConenctionString(GetConnectionString(catalogName)) + " cube not loaded: " + (cube == null).ToString() + " different catalog " + (cube != null && !cube.catalogName.Equals(catalogName)).ToString());
-            if (cube == null || !cube.catalogName.Equals(catalogName)) {
+            if (cube == null || !cube.catalogName.Equals(catalogName) || !GetConnectionString().Equals(cubeConnectionString)) {
                 if (!GetConnectionString(catalogName).Equals(string.Empty)) {
                     QlikHelper.QlikLog($"Reloading cube, cube is null? {cube == null}");
                     cube = new Cube(new OleDbConnection(GetConnectionString(catalogName)), catalogName);
+                    cubeConnectionString = GetConnectionString();
                 }
             }
             return cube;
