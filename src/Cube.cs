@@ -164,8 +164,10 @@ namespace SSASConnector {
 
         //Get the cubecontainer
         public CubeContainer GetCubeContainer(CubeInfomation cubeInfomation) {
-            // The three lists are fetched one after another, and each query opens and closes the
-            // connection on its own.
+            // The measure groups are read first, as GenerateMTables does, so the measures and KPIs
+            // carry their group; the four lists are fetched one after another, and each query opens
+            // and closes the connection on its own.
+            GetMeasureGroups(cubeInfomation);
             var dimensions = GetDimensions(cubeInfomation);
             var kpis = GetKPIs(cubeInfomation);
             var measures = GetMeasures(cubeInfomation);

@@ -100,11 +100,13 @@ namespace SSASConnector.Tests
                 Json(server, "testConnection", "demo", "secret", Sample + "-missing", "WINDOWS_USER_PASSWORD"));
         }
 
-        [Fact]
-        public void ConnectAfterTheConnectionStringIsSetListsTheFirstCubesTables()
+        [Theory]
+        [InlineData("getCatalogs")]
+        [InlineData("getCubeContainer", "Sales", "Sales")]
+        public void ConnectAfterTheConnectionStringIsSetListsTheFirstCubesTables(string method, params string[] parameters)
         {
             QvSSASServer server = Connected(Parameters);
-            Answer(server, "getCatalogs");
+            Answer(server, method, parameters);
             server.CreateConnection().Init();
 
             Assert.Equal(new[] {
