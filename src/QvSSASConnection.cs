@@ -447,8 +447,8 @@ namespace SSASConnector
 
         /// <summary>
         /// The cached cube is replaced only when the catalog or the base connection string differs
-        /// from the cached one's. If the connection string is empty, the previous cube, possibly null or for another catalog, is
-        /// returned unchanged.
+        /// from the cached one's. If the connection string is empty, the previous cube, possibly
+        /// null or for another catalog, is returned unchanged.
         /// </summary>
         private Cube GetCube(string catalogName) {
             QlikHelper.QlikLog("Get cube with connection string: " + CubeHelper.HidePasswordConenctionString(GetConnectionString(catalogName)) + " cube not loaded: " + (cube == null).ToString() + " different catalog " + (cube != null && !cube.catalogName.Equals(catalogName)).ToString());

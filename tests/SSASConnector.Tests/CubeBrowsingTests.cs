@@ -90,12 +90,10 @@ namespace SSASConnector.Tests
         [Fact]
         public void TestConnectionGrantsAccessToTheSampleAndRejectsUnknownAuthentication()
         {
+            QvSSASServer server = Connected("userid=demo");
             Assert.Equal("{\"access\":true,\"message\":\"Credentials OK!\"}",
-                Json(Connected("userid=demo"), "testConnection", "demo", "secret", Sample, "WINDOWS_USER_PASSWORD"));
+                Json(server, "testConnection", "demo", "secret", Sample, "WINDOWS_USER_PASSWORD"));
             Assert.Equal(Fallback, Json(Connected("userid=demo"), "testConnection", "demo", "secret", Sample, "windows_user_password"));
-
-            QvSSASServer server = Connected(Parameters);
-            Json(server, "testConnection", "demo", "secret", Sample, "WINDOWS_USER_PASSWORD");
             Assert.StartsWith("{\"access\":false,\"message\":\"Credentials Invalid! - Error : ",
                 Json(server, "testConnection", "demo", "secret", Sample + "-missing", "WINDOWS_USER_PASSWORD"));
         }
