@@ -42,8 +42,8 @@ namespace SSASConnector
         /// <summary>
         /// Dispatches one JSON request by method name. userParameters is indexed by position
         /// without a length check, so a call with too few parameters throws
-        /// IndexOutOfRangeException, which is caught below and answered with the fixed fallback
-        /// string.
+        /// IndexOutOfRangeException, which is caught below and answered as an error with its
+        /// message.
         /// </summary>
         public override string HandleJsonRequest(string method, string[] userParameters, QvxConnection qvxConnection)
         {
@@ -112,9 +112,13 @@ namespace SSASConnector
             catch (Exception ex)
             {
                 QlikHelper.QlikLog("Request error, exception: " + ex.Message);
-                // Every exception from the dispatch ends here and returns the same fixed text, so
-                // the caller cannot tell which method failed or why.
-                return "{ \"qMessage\" = \"{\"id\": \"MeasureRoot\",\"type\": \"MeasureRoot\",\"name\": \"Measures\"}\" }";
+                // Every exception from the dispatch ends here and is answered as an error that
+                // carries its message, so the caller sees why the request failed.
+                return QvxServer.ToJson(new Message()
+                {
+                    qMessage = ex.Message,
+                    type = "Error"
+                });
             }
         }
 
@@ -278,8 +282,8 @@ namespace SSASConnector
             VerifyCredentialsResult result = verifyCredentials(username, password, connection);
             if (result.access)
             {
-                // If GetCubes returns null, Count throws, and HandleJsonRequest answers with its
-                // fallback string.
+                // If GetCubes returns null, Count throws, and HandleJsonRequest answers with the
+                // error.
                 List<InterfaceBaseType.Item> cubes = (List<InterfaceBaseType.Item>) connection.GetCubes(catalogName);
                 if (cubes.Count == 0)
                     return new Message()

@@ -12,8 +12,6 @@ namespace SSASConnector.Tests
 {
     public class ConnectorTests
     {
-        internal const string Fallback = "{ \"qMessage\" = \"{\"id\": \"MeasureRoot\",\"type\": \"MeasureRoot\",\"name\": \"Measures\"}\" }";
-
         /// <summary>Starts the program as the host does and returns its reply lines.</summary>
         internal static string[] Start(params string[] requests)
         {
@@ -107,12 +105,12 @@ namespace SSASConnector.Tests
         }
 
         [Fact]
-        public void UnknownMethodAndTooFewParametersAnswerFixedTexts()
+        public void UnknownMethodAnswersUnknownCommandAndTooFewParametersAnError()
         {
             QvSSASServer server = Connected("userid=anna");
 
             Assert.Equal("{\"qMessage\":\"Unknown command\"}", Json(server, "getEverything"));
-            Assert.Equal(Fallback, Json(server, "getCubes"));
+            Assert.Equal("{\"qMessage\":\"Index was outside the bounds of the array.\",\"type\":\"Error\"}", Json(server, "getCubes"));
         }
     }
 }

@@ -83,8 +83,9 @@ namespace SSASConnector.Tests
             Assert.Equal(new[] { "[Date].[Calendar].[Year].&[2024]", "[Date].[Calendar].[Year].&[2025]" }, Values(years, "id"));
             Assert.Equal(new[] { "CY 2024", "CY 2025" }, Values(years, "caption"));
             Assert.Empty(Answer(server, "getMembers", "Sales", "Sales", "[Date].[Calendar].[(All)]").GetProperty("dimensionMembers").EnumerateArray());
-            Assert.Equal(Fallback, Json(server, "getMembers", "Sales", "Sales", "[Date]"));
-            Assert.Equal(Fallback, Json(server, "getMembers", "Sales", "Sales", "Date.Calendar.Year"));
+            Assert.Equal("Invalid dimension identifier (Parameter 'dimensionID')",
+                Answer(server, "getMembers", "Sales", "Sales", "Date.Calendar.Year").GetProperty("qMessage").GetString());
+            Assert.Equal("Error", Answer(server, "getMembers", "Sales", "Sales", "[Date]").GetProperty("type").GetString());
         }
 
         [Fact]
@@ -93,7 +94,8 @@ namespace SSASConnector.Tests
             QvSSASServer server = Connected("userid=demo");
             Assert.Equal("{\"access\":true,\"message\":\"Credentials OK!\"}",
                 Json(server, "testConnection", "demo", "secret", Sample, "WINDOWS_USER_PASSWORD"));
-            Assert.Equal(Fallback, Json(Connected("userid=demo"), "testConnection", "demo", "secret", Sample, "windows_user_password"));
+            Assert.Equal("{\"qMessage\":\"Requested value 'windows_user_password' was not found.\",\"type\":\"Error\"}",
+                Json(Connected("userid=demo"), "testConnection", "demo", "secret", Sample, "windows_user_password"));
             Assert.StartsWith("{\"access\":false,\"message\":\"Credentials Invalid! - Error : ",
                 Json(server, "testConnection", "demo", "secret", Sample + "-missing", "WINDOWS_USER_PASSWORD"));
         }
