@@ -71,6 +71,7 @@ namespace SSASConnector.Tests
 
             Assert.Equal(new[] { "[Date]", "[Warehouse]" }, Values(inventory.GetProperty("dimensions"), "name"));
             Assert.Equal(new[] { "[Measures].[Units In Stock]" }, Values(inventory.GetProperty("measures"), "id"));
+            Assert.Equal("Stock", inventory.GetProperty("measures")[0].GetProperty("measureGroup").GetProperty("measureGroupName").GetString());
             Assert.Equal(new[] { "Stock Level" }, Values(inventory.GetProperty("kPIs"), "id"));
         }
 
