@@ -26,6 +26,7 @@ namespace SSASConnector
                     if (System.Enum.TryParse(authenticationType, true, out authType) && System.Enum.IsDefined(typeof(AuthenticationType), authType)) {
                         QlikHelper.QlikLog("Got authentication type: " + authType);
                     } else {
+                        authType = AuthenticationType.WINDOWS_USER_PASSWORD;
                         QlikHelper.QlikLog("Invalid authentication type found defaulting to: " + authType);
                     }
                 } else {
