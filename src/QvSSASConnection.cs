@@ -206,9 +206,11 @@ namespace SSASConnector
             QlikHelper.QlikLog("Valid license found, starting server, enjoy");
             int cubeConnectionTimeout = 1000;
             try {
-                // If reading the parameter throws, TryParse never runs and the timeout stays at
-                // 1000.
-                int.TryParse(QlikHelper.GetMParameterValue(this, "cubeConnectionTimeout"), out cubeConnectionTimeout);
+                // If reading the parameter throws, or its value is not a number, the timeout stays
+                // at 1000.
+                if (int.TryParse(QlikHelper.GetMParameterValue(this, "cubeConnectionTimeout"), out int configuredTimeout)) {
+                    cubeConnectionTimeout = configuredTimeout;
+                }
                 QlikHelper.QlikLog($"cubeConnectionTimeout set to {cubeConnectionTimeout}");
             } catch {
                 QlikHelper.QlikWarning($"cubeConnectionTimeout isn't configured in config, defaulting to {cubeConnectionTimeout}. Consult the documentation for the right setting");
@@ -324,12 +326,11 @@ namespace SSASConnector
                 // warning.
                 if (dataTable != null && dataTable.Rows != null && dataTable.Columns != null && dataTable.Rows.Count > 0 && dataTable.Columns.Count > 0) {
                     QlikHelper.QlikLog("datatable columns: " + QlikHelper.DataTableFieldsToString(dataTable));
-                    // A column count that differs from the parsed field list narrows the fields to
-                    // those whose unique name exists as a returned column. This lets CreateDataRow
-                    // index every remaining field by name. Example: three fields parsed, two
-                    // columns returned with one name unmatched, so one field is dropped and rows
-                    // carry two values.
-                    if (dataTable.Columns.Count != fields.Count) {
+                    // A parsed field whose unique name is not a returned column is dropped, whether
+                    // or not the column count differs. This lets CreateDataRow index every
+                    // remaining field by name. Example: three fields parsed, two columns returned
+                    // with one name unmatched, so one field is dropped and rows carry two values.
+                    if (fields.Any(field => !dataTable.Columns.Contains(field.uniqueName))) {
                         var message = $"The cube return less columns ({dataTable.Columns.Count}) then expected ({fields.Count})";
                         QlikHelper.QlikLog(message);
                         var fieldsTodell = new List<QueryFiels>();
