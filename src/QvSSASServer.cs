@@ -311,11 +311,10 @@ namespace SSASConnector
                 QlikHelper.QlikLog("getCubeContainer, catalog, cube: " + catalogName + " " + cubeName);
 
                 CubeContainer container = (CubeContainer)connection.GetCubeContainer(catalogName, cubeName);
-                // This log line dereferences dimensions, measures and kPIs before the null check
-                // below runs. A null dimensions collection therefore throws here rather than
-                // reaching that check.
+                // A null collection is logged without a count, so a null dimensions collection
+                // reaches the check below.
                 QlikHelper.QlikLog("Got Cube container, catalog, cube: " + catalogName + " " + cubeName + " dims: " +
-                    container.dimensions.Count + " measures: " + container.measures.Count + " kpi: " +container.kPIs.Count);
+                    container.dimensions?.Count + " measures: " + container.measures?.Count + " kpi: " +container.kPIs?.Count);
 
                 if (container.dimensions == null)
                     return new Message()
