@@ -321,9 +321,8 @@ namespace SSASConnector {
                 throw new ArgumentNullException("measureGroup");
             }
 
-            // Both conditions must hold for this to throw, so a null name falls through to Equals
-            // on null and throws NullReferenceException instead, while an empty name is accepted.
-            if (measureGroup.measureGroupName == null && measureGroup.measureGroupName.Equals(string.Empty)) {
+            // A null or empty name is refused.
+            if (String.IsNullOrEmpty(measureGroup.measureGroupName)) {
                 throw new ArgumentNullException("measureGroupName");
             }
 
@@ -335,7 +334,7 @@ namespace SSASConnector {
         /// Opens the connection when it is not open and closes it afterwards, so each call runs on
         /// its own open and close. The command timeout is always 1000 seconds; the
         /// connectionTimeOut argument is not used. Returns null when the result holds no table, and
-        /// callers then fail when they read Rows. The connection is not closed if Fill throws.
+        /// callers then fail when they read Rows. The connection is closed even if Fill throws.
         /// </summary>
         private DataTable ExecuteQuery(OleDbConnection connection, string query, int connectionTimeOut = 1000) {
 
@@ -347,7 +346,13 @@ namespace SSASConnector {
             var command = new OleDbCommand(query, connection) { CommandTimeout = 1000 };
             var adapter = new OleDbDataAdapter(command);
             var dataset = new DataSet();
-            adapter.Fill(dataset);
+            try {
+                adapter.Fill(dataset);
+            } finally {
+                if (connection.State == ConnectionState.Open) {
+                    connection.Close();
+                }
+            }
 
             DataTable table = null;
 
@@ -357,10 +362,6 @@ namespace SSASConnector {
             }
             else
                 QlikHelper.QlikLog("No table");
-
-            if (connection.State == ConnectionState.Open) {
-                connection.Close();
-            }
 
             return table;
         }
