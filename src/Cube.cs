@@ -262,7 +262,7 @@ namespace SSASConnector {
                 }
                 // Drops the last bracketed part, so "[Date].[Calendar].[Year]" becomes
                 // "[Date].[Calendar]", the hierarchy whose CURRENTMEMBER the calculated measures
-                // read. An identifier with no dot fails the second check and throws.
+                // read. An identifier with no dot makes Substring throw before the second check.
                 var dimensionUnquotedNname = dimensionID.Substring(0, dimensionID.LastIndexOf('.'));
                 if (!IsQualifiedIdentifier(dimensionUnquotedNname)) {
                     throw new ArgumentException("Invalid dimension identifier", "dimensionID");
