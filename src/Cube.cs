@@ -164,10 +164,8 @@ namespace SSASConnector {
 
         //Get the cubecontainer
         public CubeContainer GetCubeContainer(CubeInfomation cubeInfomation) {
-            // The measure groups are read first, as GenerateMTables does, so the measures and KPIs
-            // carry their group; the four lists are fetched one after another, and each query opens
-            // and closes the connection on its own.
-            GetMeasureGroups(cubeInfomation);
+            // The three lists are fetched one after another, and each query opens and closes the
+            // connection on its own.
             var dimensions = GetDimensions(cubeInfomation);
             var kpis = GetKPIs(cubeInfomation);
             var measures = GetMeasures(cubeInfomation);
@@ -216,6 +214,8 @@ namespace SSASConnector {
         private List<Measure> GetMeasures(CubeInfomation cubeInfomation, String where) {
 
             if (measures == null || !where.Equals(measuresWhere)) {
+                // The cube's measure groups are read first, so each measure carries its group.
+                GetMeasureGroups(cubeInfomation);
                 var measureTable = ExecuteQuery(connection, "SELECT * FROM " + MeasureTableName + where, 1000);
                 measures = CreateMeasureList(measureTable);
                 measuresWhere = where;
@@ -227,6 +227,8 @@ namespace SSASConnector {
         private List<KPI> GetKPIs(CubeInfomation cubeInfomation, String where) {
 
             if (KPIs == null || !where.Equals(KPIsWhere)) {
+                // The cube's measure groups are read first, so each KPI carries its group.
+                GetMeasureGroups(cubeInfomation);
                 var kpiTable = ExecuteQuery(connection, "SELECT * FROM " + KpiTableName + where, 1000);
 
                 KPIs = CreateKpiList(kpiTable);
@@ -611,8 +613,8 @@ namespace SSASConnector {
         }
 
         /// <summary>
-        /// Returns null unless measure groups were loaded earlier, so measures and KPIs built first
-        /// have no group. A group whose stored name is null throws on Equals.
+        /// Returns null unless measure groups were loaded earlier, which GetMeasures and GetKPIs do
+        /// before they build their lists. A group whose stored name is null throws on Equals.
         /// </summary>
         private MeasureGroup FindMeasureGroup(String measureGroupName) {
             if (measureGroups != null) {
