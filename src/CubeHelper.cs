@@ -16,7 +16,6 @@ namespace SSASConnector
         public static string ConnectionString(QvxConnection connection) {
             string cs = string.Empty;
             if (connection.MParameters != null) {
-                connection.MParameters.TryGetValue("provider", out var provider);
                 connection.MParameters.TryGetValue("userid", out var username);
                 connection.MParameters.TryGetValue("password", out var password);
                 connection.MParameters.TryGetValue("host", out var host);

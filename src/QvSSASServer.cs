@@ -60,12 +60,8 @@ namespace SSASConnector
             QvxLog.Log(QvxLogFacility.Application, QvxLogSeverity.Notice, "Method:" + method );
             QlikHelper.QlikLog("Server created: " + createTime);
 
-            string provider;
             // TryGetValue leaves the variable null when the key is absent, so each credential
             // below may be null.
-            connection.MParameters.TryGetValue("provider", out provider);
-            string host;
-            connection.MParameters.TryGetValue("host", out host);
             string userid;
             connection.MParameters.TryGetValue("userid", out userid);
             string password;
@@ -136,10 +132,7 @@ namespace SSASConnector
             VerifyCredentialsResult result = new VerifyCredentialsResult(false, "Credentials Invalid!");
             try
             {
-                // The cast assumes GetCatalogs returns exactly a List of Item and throws
-                // InvalidCastException otherwise. That exception is caught below and reported as a
-                // denial.
-                List<InterfaceBaseType.Item> catalogs = (List<InterfaceBaseType.Item>) connection.GetCatalogs();
+                List<InterfaceBaseType.Item> catalogs = connection.GetCatalogs();
                 if (catalogs != null && catalogs.Count > 0)
                     return new VerifyCredentialsResult(true, "Credentials OK!");
             }
@@ -212,10 +205,9 @@ namespace SSASConnector
 
         public QvDataContractResponse getInfo(QvSSASConnection connection)
         {
-            QvSSASConnection c = connection;
             return new Info()
             {
-                qMessage = "Connector for SSAS. Created: " + c.createTime + " init: " + c.initTime 
+                qMessage = "Connector for SSAS. Created: " + connection.createTime + " init: " + connection.initTime 
             };
         }
 
@@ -256,7 +248,7 @@ namespace SSASConnector
             {
                 // The catalogs are fetched a second time after verifyCredentials has already
                 // fetched them, so the server is queried twice.
-                List<InterfaceBaseType.Item> catalogs = (List<InterfaceBaseType.Item>) connection.GetCatalogs();
+                List<InterfaceBaseType.Item> catalogs = connection.GetCatalogs();
                 if (catalogs.Count == 0)
                     return new Message()
                     {
@@ -284,7 +276,7 @@ namespace SSASConnector
             {
                 // If GetCubes returns null, Count throws, and HandleJsonRequest answers with the
                 // error.
-                List<InterfaceBaseType.Item> cubes = (List<InterfaceBaseType.Item>) connection.GetCubes(catalogName);
+                List<InterfaceBaseType.Item> cubes = connection.GetCubes(catalogName);
                 if (cubes.Count == 0)
                     return new Message()
                     {
@@ -310,7 +302,7 @@ namespace SSASConnector
             {
                 QlikHelper.QlikLog("getCubeContainer, catalog, cube: " + catalogName + " " + cubeName);
 
-                CubeContainer container = (CubeContainer)connection.GetCubeContainer(catalogName, cubeName);
+                CubeContainer container = connection.GetCubeContainer(catalogName, cubeName);
                 // A null collection is logged without a count, so a null dimensions collection
                 // reaches the check below.
                 QlikHelper.QlikLog("Got Cube container, catalog, cube: " + catalogName + " " + cubeName + " dims: " +
