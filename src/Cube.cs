@@ -158,8 +158,7 @@ namespace SSASConnector {
 
         //Get members
         public List<Member> GetDimensionMembers(CubeInfomation cubeInfomation, String dimensionId) {
-            var members = GetMembersAnalyseQuery(cubeInfomation, dimensionId);
-            return members;
+            return GetMembersAnalyseQuery(cubeInfomation, dimensionId);
         }
 
         //Get the cubecontainer
@@ -334,9 +333,9 @@ namespace SSASConnector {
 
         /// <summary>
         /// Opens the connection when it is not open and closes it afterwards, so each call runs on
-        /// its own open and close. The command timeout is always 1000 seconds; the
-        /// connectionTimeOut argument is not used. Returns null when the result holds no table, and
-        /// callers then fail when they read Rows. The connection is closed even if Fill throws.
+        /// its own open and close. The command timeout is connectionTimeOut, in seconds. Returns null
+        /// when the result holds no table, and callers then fail when they read Rows. The connection
+        /// is closed even if Fill throws.
         /// </summary>
         private DataTable ExecuteQuery(OleDbConnection connection, string query, int connectionTimeOut = 1000) {
 
@@ -345,7 +344,7 @@ namespace SSASConnector {
                 connection.Open();
             }
 
-            var command = new OleDbCommand(query, connection) { CommandTimeout = 1000 };
+            var command = new OleDbCommand(query, connection) { CommandTimeout = connectionTimeOut };
             var adapter = new OleDbDataAdapter(command);
             var dataset = new DataSet();
             try {
