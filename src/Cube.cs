@@ -61,7 +61,7 @@ namespace SSASConnector {
         private static readonly String KPIColumnGoalName = "KPI_GOAL";
         private static readonly String KPIColumnStatusName = "KPI_STATUS";
         private static readonly String KPIColumnValueName = "KPI_VALUE";
-        private static readonly String MemberColumenName = "MEMBER_NAME";
+        private static readonly String MemberColumnName = "MEMBER_NAME";
         private static readonly String MemberColumnUniqueName = "MEMBER_UNIQUE_NAME";
         private static readonly String MemberColumnCaptionName = "MEMBER_CAPTION";
         private static readonly String MemberColumnTypeName = "MEMBER_TYPE";
@@ -410,38 +410,38 @@ namespace SSASConnector {
         }
 
         //Go recursive through all the elements in the list, as one layer is "used up", recalculate list. Grrrrr :) naaa JK, Cleaner than any other sollution, cycleomatic was never great thought
-        private void CreateDimensionNode(Cube.Dimension currentNode, DataRow dimensionRow, String[] hierachyArray) {
+        private void CreateDimensionNode(Cube.Dimension currentNode, DataRow dimensionRow, String[] hierarchyArray) {
 
             var levelUniqueName = GetColumnValue(dimensionRow, LevelColumnUniqueName);
             var levelNumber = GetColumnValueAsInt(dimensionRow, LevelColumnLevelNumber);
 
-            if (hierachyArray.Length == 1) {
+            if (hierarchyArray.Length == 1) {
 
                 //that side is there. so we either got a [(All)] value, that needs to be skipped (or just doesnt work with cube)
-                var value = hierachyArray[0];
+                var value = hierarchyArray[0];
                 // The "[(All)]" level is left out of the tree.
                 if (value.Equals("[(All)]")) {
-                    Console.WriteLine("Skipping Leaf" + hierachyArray[0]);
+                    Console.WriteLine("Skipping Leaf" + hierarchyArray[0]);
                     return;
                 }
 
-                Console.WriteLine("Leaf" + hierachyArray[0]);
+                Console.WriteLine("Leaf" + hierarchyArray[0]);
                 var dimension = new Dimension(value, value, value, levelUniqueName, levelNumber, true, currentNode.level + 1, new List<Dimension>());
                 currentNode.childDimensions.Add(dimension);
 
             }
             else {
-                Console.WriteLine("Branch" + hierachyArray[0]);
-                var childNodeId = hierachyArray[0];
+                Console.WriteLine("Branch" + hierarchyArray[0]);
+                var childNodeId = hierarchyArray[0];
                 var childNode = currentNode.childDimensions.Find(item => item.id == childNodeId);
                 if (childNode == null) {
-                    var value = hierachyArray[0];
+                    var value = hierarchyArray[0];
                     // A new branch takes its level name and number from the row that first reaches
                     // it, not from a row for that branch itself.
                     childNode = new Dimension(value, value, value, levelUniqueName, levelNumber, false, currentNode.level + 1, new List<Dimension>());
                     currentNode.childDimensions.Add(childNode);
                 }
-                CreateDimensionNode(childNode, dimensionRow, hierachyArray.Skip(1).ToArray());
+                CreateDimensionNode(childNode, dimensionRow, hierarchyArray.Skip(1).ToArray());
             }
         }
 
@@ -523,7 +523,7 @@ namespace SSASConnector {
                 if (!GetColumnValue(memberRow, MemberColumnTypeName).Trim().Equals("2")) { //Skip (ALL) row
                     members.Add(
                     new Member(
-                        GetColumnValue(memberRow, MemberColumenName),
+                        GetColumnValue(memberRow, MemberColumnName),
                         GetColumnValue(memberRow, MemberColumnUniqueName),
                         GetColumnValue(memberRow, MemberColumnCaptionName)
                      ));

@@ -68,7 +68,7 @@ namespace SSASConnector
             return cs;
         }
 
-        public static string HidePasswordConenctionString(string connectionString) {
+        public static string HidePasswordConnectionString(string connectionString) {
             var splitConnectionString = connectionString.Split(';').ToList();   
             splitConnectionString.RemoveAll(element => element.StartsWith("Password="));
             splitConnectionString.Add("Password=hidden");

@@ -118,7 +118,7 @@ namespace SSASConnector
             CubeInfomation selectedCube = cube.FindCube(catalogName, cubeName);
             if (selectedCube != null) {
                 List<Cube.MeasureGroup> measureGroupList = cube.GetMeasureGroups(selectedCube);
-                List<Cube.Dimension> dmensionList = cube.GetDimensions(selectedCube);
+                List<Cube.Dimension> dimensionList = cube.GetDimensions(selectedCube);
 
                 QlikHelper.QlikLog("Add Measure List");
                 foreach (Cube.MeasureGroup measureGroup in measureGroupList) {
@@ -143,7 +143,7 @@ namespace SSASConnector
                     qvxTables.Add(qvxTableOfMeasureGroup);
                 }
                 QlikHelper.QlikLog("Add dimension List");
-                foreach (Cube.Dimension dimension in dmensionList) {
+                foreach (Cube.Dimension dimension in dimensionList) {
                     List<QvxField> fields = new List<QvxField>();
                     QvxTable qvxTableOfDimension = new QvxTable {
                         TableName = "DIM | " + dimension.name,
@@ -333,20 +333,20 @@ namespace SSASConnector
                     if (fields.Any(field => !dataTable.Columns.Contains(field.uniqueName))) {
                         var message = $"The cube return less columns ({dataTable.Columns.Count}) then expected ({fields.Count})";
                         QlikHelper.QlikLog(message);
-                        var fieldsTodell = new List<QueryFiels>();
+                        var fieldsToDelete = new List<QueryFiels>();
                         foreach (QueryFiels field in fields) {
                             if (dataTable.Columns.Contains(field.uniqueName)) {
                                 QlikHelper.QlikLog($"Found column {field.uniqueName}");
                             } else {
                                 QlikHelper.QlikLog($"Cloud not find column {field.uniqueName} in data");
-                                fieldsTodell.Add(field);
+                                fieldsToDelete.Add(field);
                             }
                         }
-                        QlikHelper.QlikLog($"Could not find {fieldsTodell.Count} column in the returned");
+                        QlikHelper.QlikLog($"Could not find {fieldsToDelete.Count} column in the returned");
 
                         // Except compares by reference here, so only the exact QueryFiels objects
                         // collected above are removed, and the original order is kept.
-                        fields = fields.Except(fieldsTodell).ToList();
+                        fields = fields.Except(fieldsToDelete).ToList();
                     }
                     foreach (DataRow sourceRow in dataTable.Rows) {
                         yield return CreateDataRow(sourceRow, fields);
@@ -379,7 +379,7 @@ namespace SSASConnector
             cube.SetCurrentCube(selectedCube);
             List<QvxTable> qvxTables = new List<QvxTable>();
             List<Cube.MeasureGroup> measureGroupList = cube.GetMeasureGroups(selectedCube);
-            List<Cube.Dimension> dmensionList = cube.GetDimensions(selectedCube);
+            List<Cube.Dimension> dimensionList = cube.GetDimensions(selectedCube);
             List<Cube.Measure> measureList = cube.GetMeasures(selectedCube);
             List<Cube.KPI> kpiList = cube.GetKPIs(selectedCube);
 
@@ -416,7 +416,7 @@ namespace SSASConnector
                 qvxTables.Add(qvxTableOfMeasureGroup);
             }
             QlikHelper.QlikLog("Add dimension List");
-            foreach (Cube.Dimension dimension in dmensionList) {
+            foreach (Cube.Dimension dimension in dimensionList) {
                 List<QvxField> fields = new List<QvxField>();
                 foreach (Cube.Dimension dim in dimension.childDimensions) {
                     fields.Add(new QvxField(dim.name, QvxFieldType.QVX_TEXT, QvxNullRepresentation.QVX_NULL_FLAGGED, FieldAttrType.ASCII));
@@ -452,7 +452,7 @@ namespace SSASConnector
         /// null or for another catalog, is returned unchanged.
         /// </summary>
         private Cube GetCube(string catalogName) {
-            QlikHelper.QlikLog("Get cube with connection string: " + CubeHelper.HidePasswordConenctionString(GetConnectionString(catalogName)) + " cube not loaded: " + (cube == null).ToString() + " different catalog " + (cube != null && !cube.catalogName.Equals(catalogName)).ToString());
+            QlikHelper.QlikLog("Get cube with connection string: " + CubeHelper.HidePasswordConnectionString(GetConnectionString(catalogName)) + " cube not loaded: " + (cube == null).ToString() + " different catalog " + (cube != null && !cube.catalogName.Equals(catalogName)).ToString());
             if (cube == null || !cube.catalogName.Equals(catalogName) || !GetConnectionString().Equals(cubeConnectionString)) {
                 if (!GetConnectionString(catalogName).Equals(string.Empty)) {
                     QlikHelper.QlikLog($"Reloading cube, cube is null? {cube == null}");
@@ -532,9 +532,9 @@ namespace SSASConnector
             return measureGroupList;
         }
 
-        private static List<DataRow> CreateHierarchieList(DataTable heirarchieTable, string catalogName, string cubeName) {
+        private static List<DataRow> CreateHierarchieList(DataTable hierarchyTable, string catalogName, string cubeName) {
             List<DataRow> dimensionHierarchyList = new List<DataRow>();
-            foreach (DataRow row in heirarchieTable.Rows) {
+            foreach (DataRow row in hierarchyTable.Rows) {
                 if (catalogName.Equals(row["CATALOG_NAME"].ToString()) && cubeName.Equals(row["CUBE_NAME"].ToString())) {
                     dimensionHierarchyList.Add(row);
                 }
