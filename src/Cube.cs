@@ -264,17 +264,17 @@ namespace SSASConnector {
                 // Drops the last bracketed part, so "[Date].[Calendar].[Year]" becomes
                 // "[Date].[Calendar]", the hierarchy whose CURRENTMEMBER the calculated measures
                 // read. An identifier with no dot makes Substring throw before the second check.
-                var dimensionUnquotedNname = dimensionID.Substring(0, dimensionID.LastIndexOf('.'));
-                if (!IsQualifiedIdentifier(dimensionUnquotedNname)) {
+                var hierarchyUniqueName = dimensionID.Substring(0, dimensionID.LastIndexOf('.'));
+                if (!IsQualifiedIdentifier(hierarchyUniqueName)) {
                     throw new ArgumentException("Invalid dimension identifier", "dimensionID");
                 }
                 String query = "";
 
                 query += "WITH ";
-                query = query + "  MEMBER [Measures].[MEMBER_TYPE] AS " + dimensionUnquotedNname + ".CURRENTMEMBER.MEMBER_TYPE";
-                query = query + "  MEMBER [Measures].[MEMBER_NAME] AS " + dimensionUnquotedNname + ".CURRENTMEMBER.MEMBER_NAME";
-                query = query + "  MEMBER [Measures].[MEMBER_CAPTION] AS " + dimensionUnquotedNname + ".CURRENTMEMBER.MEMBER_CAPTION ";
-                query = query + "  MEMBER [Measures].[MEMBER_UNIQUE_NAME] AS " + dimensionUnquotedNname + ".CURRENTMEMBER.UNIQUENAME ";
+                query = query + "  MEMBER [Measures].[MEMBER_TYPE] AS " + hierarchyUniqueName + ".CURRENTMEMBER.MEMBER_TYPE";
+                query = query + "  MEMBER [Measures].[MEMBER_NAME] AS " + hierarchyUniqueName + ".CURRENTMEMBER.MEMBER_NAME";
+                query = query + "  MEMBER [Measures].[MEMBER_CAPTION] AS " + hierarchyUniqueName + ".CURRENTMEMBER.MEMBER_CAPTION ";
+                query = query + "  MEMBER [Measures].[MEMBER_UNIQUE_NAME] AS " + hierarchyUniqueName + ".CURRENTMEMBER.UNIQUENAME ";
                 query += "SELECT {[Measures].[MEMBER_TYPE],";
                 query += "\t\t[Measures].[MEMBER_NAME],";
                 query += "\t\t[Measures].[MEMBER_CAPTION], ";
@@ -497,10 +497,10 @@ namespace SSASConnector {
             return measures;
         }
 
-        private List<KPI> CreateKpiList(DataTable measureTable) {
-            var measures = new List<KPI>();
-            foreach (DataRow kpiRow in measureTable.Rows) {
-                measures.Add(
+        private List<KPI> CreateKpiList(DataTable kpiTable) {
+            var kpis = new List<KPI>();
+            foreach (DataRow kpiRow in kpiTable.Rows) {
+                kpis.Add(
                 new KPI(
                     GetColumnValue(kpiRow, KPIColumnName),
                     GetColumnValue(kpiRow, KPIColumnCaptionName),
@@ -511,7 +511,7 @@ namespace SSASConnector {
                  ));
             }
 
-            return measures;
+            return kpis;
         }
 
         private List<Member> CreateMemberList(DataTable memberTable) {
