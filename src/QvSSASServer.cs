@@ -165,14 +165,14 @@ namespace SSASConnector
         public class QvDataContractCatalogs : QvDataContractResponse
         {
             [DataMember]
-            public List<SSASConnector.Helpers.InterfaceBaseType.Item> catalogs { get; set; }
+            public List<InterfaceBaseType.Item> catalogs { get; set; }
         }
 
         [DataContract]
         public class QvDataContractCubes : QvDataContractResponse
         {
             [DataMember]
-            public List<SSASConnector.Helpers.InterfaceBaseType.Item> cubes { get; set; }
+            public List<InterfaceBaseType.Item> cubes { get; set; }
         }
 
         [DataContract]
